@@ -262,6 +262,9 @@ namespace SimCityLanguagePatch
 
             List<MenuItem> list = new List<MenuItem>();
 
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                WindowAnimation();
+
             ASCII_vallevia();
 
             MenuItem option0 = new MenuItem("(1) Select language/locale", sc.menu_LocaleSelector, '1', ConsoleColor.Green);

@@ -88,6 +88,7 @@ namespace SimCityLanguagePatch
 
         public void GameClientHeaders(WebClient wc)
         {
+            wc.Headers.Add(HttpRequestHeader.UserAgent, "Simcity-Game/10.3.4.0");
         }
 
         public void menu_LocaleSelector()

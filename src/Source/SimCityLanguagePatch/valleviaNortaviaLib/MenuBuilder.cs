@@ -16,9 +16,12 @@ namespace SimCityLanguagePatch
         public MenuBuilder(List<MenuItem> items, string title = "", Boolean cursor = true, int height = 25, int width = 80)
         {
             Console.Title = title;
-            Console.WindowHeight = height;
-            Console.WindowWidth = width;
-            Console.SetBufferSize(width, height);
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+                Console.WindowHeight = height;
+                Console.WindowWidth = width;
+                Console.SetBufferSize(width, height);
+            }
             Console.CursorVisible = cursor;
 
             MenuItem menuItem;
