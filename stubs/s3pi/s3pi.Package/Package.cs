@@ -32,6 +32,12 @@ namespace s3pi.Package
         uint[] constant = new uint[4];
         List<Entry> index = new List<Entry>();
 
+        // The index type's bits 0 to 3: type, group, instance high, instance low are written once for all entries.
+        bool IsConstant(int field)
+        {
+            return (indexType & (1 << field)) != 0;
+        }
+
         public static IPackage OpenPackage(int APIversion, string PackagePath)
         {
             return OpenPackage(APIversion, PackagePath, false);
@@ -49,13 +55,13 @@ namespace s3pi.Package
             r.BaseStream.Position = BitConverter.ToUInt32(p.header, 64);
             p.indexType = r.ReadUInt32();
             for (int i = 0; i < 4; i++)
-                if ((p.indexType & (1 << i)) != 0) p.constant[i] = r.ReadUInt32();
+                if (p.IsConstant(i)) p.constant[i] = r.ReadUInt32();
 
             for (int n = BitConverter.ToInt32(p.header, 36); n > 0; n--)
             {
                 Entry e = new Entry();
                 for (int i = 0; i < 4; i++)
-                    e.Key[i] = (p.indexType & (1 << i)) != 0 ? p.constant[i] : r.ReadUInt32();
+                    e.Key[i] = p.IsConstant(i) ? p.constant[i] : r.ReadUInt32();
                 uint position = r.ReadUInt32();
                 e.Data = new byte[r.ReadUInt32() & 0x7FFFFFFF];
                 e.MemSize = r.ReadUInt32();
@@ -108,12 +114,12 @@ namespace s3pi.Package
             uint indexPosition = (uint)ms.Position;
             w.Write(indexType);
             for (int i = 0; i < 4; i++)
-                if ((indexType & (1 << i)) != 0) w.Write(constant[i]);
+                if (IsConstant(i)) w.Write(constant[i]);
             for (int n = 0; n < index.Count; n++)
             {
                 Entry e = index[n];
                 for (int i = 0; i < 4; i++)
-                    if ((indexType & (1 << i)) == 0) w.Write(e.Key[i]);
+                    if (!IsConstant(i)) w.Write(e.Key[i]);
                 w.Write(positions[n]);
                 w.Write((uint)e.Data.Length | 0x80000000);
                 w.Write(e.MemSize);
