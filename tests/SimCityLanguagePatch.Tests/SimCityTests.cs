@@ -55,6 +55,7 @@ namespace SimCityLanguagePatch.Tests
             Program.GenerateImage();
             foreach (string dll in new[] { "SevenZipSharp", "7z", "s3pi.Interfaces", "s3pi.Package", "s3pi.WrapperDealer", "s3pi.Settings", "s3pi.TextResource" })
                 Assert.True(new FileInfo(dll + ".dll").Length > 0, dll);
+            Assert.Null(Program.CurrentDomain_AssemblyResolve(null, new ResolveEventArgs("SimCityLanguagePatch.resources, Culture=de")));
 
             SimCity sc = new SimCity();
             Assert.Equal("211245678", sc.buildversion);

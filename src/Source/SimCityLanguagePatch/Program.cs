@@ -46,6 +46,8 @@ namespace SimCityLanguagePatch
 
             var resourceName = "SimCityLanguagePatch.dll." + new System.Reflection.AssemblyName(assemblyName) + ".dll";
             var stream = assembly.GetManifestResourceStream(resourceName);
+            if (stream == null)
+                return null;
             assemblyAsByteArry = new Byte[stream.Length];
             stream.Read(assemblyAsByteArry, 0, assemblyAsByteArry.Length);
 
