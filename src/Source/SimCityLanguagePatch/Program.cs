@@ -188,19 +188,19 @@ namespace SimCityLanguagePatch
         public static void WindowAnimation()
         {
             // Height animation part
-            int TargetHeight = 35;
-            int TargetWidth = 15;
+            int TargetWidth = 35;
+            int TargetHeight = 15;
             int CurrentWidth = 5;
             int CurrentHeight = 1;
 
             //clear window area to black
             Console.SetWindowSize(1, 1);
-            Console.SetBufferSize(35, 15);
+            Console.SetBufferSize(TargetWidth, TargetHeight);
             Console.BackgroundColor = ConsoleColor.Black;
 
             Random ColorGenerator = new Random();
 
-            while (CurrentHeight != TargetWidth)
+            while (CurrentHeight != TargetHeight)
             {
                 Console.ResetColor();
 
@@ -216,7 +216,7 @@ namespace SimCityLanguagePatch
                 Thread.Sleep(150);
             }
 
-            while (CurrentWidth != TargetHeight)
+            while (CurrentWidth != TargetWidth)
             {
                 Console.ResetColor();
 
