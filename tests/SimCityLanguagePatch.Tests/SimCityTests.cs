@@ -52,7 +52,7 @@ namespace SimCityLanguagePatch.Tests
         [Fact]
         public void StartUnpacksLibrariesReadsRegistryAndNewestBuild()
         {
-            Program.GenerateImage();
+            Program.UnpackDlls();
             foreach (string dll in new[] { "SevenZipSharp", "7z", "s3pi.Interfaces", "s3pi.Package", "s3pi.WrapperDealer", "s3pi.Settings", "s3pi.TextResource" })
                 Assert.True(new FileInfo(dll + ".dll").Length > 0, dll);
             Assert.Null(Program.CurrentDomain_AssemblyResolve(null, new ResolveEventArgs("SimCityLanguagePatch.resources, Culture=de")));

@@ -54,7 +54,7 @@ namespace SimCityLanguagePatch
             return Assembly.Load(assemblyAsByteArry);
         }
 
-        public static void GenerateImage()
+        public static void UnpackDlls()
         {
             string f1, f2, f3, f4, f5, f6;
 
@@ -242,7 +242,7 @@ namespace SimCityLanguagePatch
 
             try
             {
-                GenerateImage();
+                UnpackDlls();
             }
             catch (Exception)
             {
