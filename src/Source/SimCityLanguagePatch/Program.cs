@@ -287,8 +287,7 @@ namespace SimCityLanguagePatch
             public static char GetLetter()
             {
                 int num = _random.Next(80, 110);
-                char let = (char)(39 + num);
-                return let;
+                return (char)(39 + num);
             }
         }
     }

@@ -204,8 +204,7 @@ namespace SimCityLanguagePatch
             try
             {
                 // Load orignal package & find our JSON
-                var orghandle = true;
-                p = s3pi.Package.Package.OpenPackage(0, orig_locale_path, orghandle);
+                p = s3pi.Package.Package.OpenPackage(0, orig_locale_path, true);
                 entries = p.FindAll(FindJSON);
             }
             catch (Exception)
@@ -286,7 +285,7 @@ namespace SimCityLanguagePatch
                 Console.Clear();
                 if (e.ProgressPercentage != 100)
                 {
-                    Console.WriteLine("{0} downloaded {1} of {2} bytes. {3} % complete...", (string)e.UserState, e.BytesReceived, e.TotalBytesToReceive, e.ProgressPercentage);
+                    Console.WriteLine("{0} downloaded {1} of {2} bytes. {3} % complete...", e.UserState, e.BytesReceived, e.TotalBytesToReceive, e.ProgressPercentage);
                 }
             }
             catch (Exception ex)
