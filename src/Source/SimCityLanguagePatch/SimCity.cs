@@ -218,10 +218,10 @@ namespace SimCityLanguagePatch
             {
                 foreach (var entry in entries)
                 {
-                    var res_paths = new_locale_pkg.Find(x => x.Instance == entry.Instance);
-                    if (res_paths != null)
+                    var res_entry = new_locale_pkg.Find(x => x.Instance == entry.Instance);
+                    if (res_entry != null)
                     {
-                        var res_new = WrapperDealer.GetResource(0, new_locale_pkg, res_paths);
+                        var res_new = WrapperDealer.GetResource(0, new_locale_pkg, res_entry);
                         p.ReplaceResource(entry, res_new);
                     }   
                 }
